@@ -25,11 +25,10 @@ class ReadPowerPointSlide
                 var decks = new List<object>();
                 foreach (dynamic opened in app.Presentations)
                 {
-                    string name = opened.Name;
                     decks.Add(new
                     {
                         ProgId = DeckId(opened),
-                        Name = name
+                        Name = opened.Name
                     });
                 }
                 Console.WriteLine(json.Serialize(new { Decks = decks }));
