@@ -137,7 +137,7 @@ class ReadPowerPointSlide
         var safeSettings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
         foreach (dynamic part in parts)
         {
-            string xml = (string)part.XML;
+            string xml = part.XML;
             if (xml.Length > 360000) throw new ArgumentException("An embedded image exceeds the size limit.");
             var document = new XmlDocument { XmlResolver = null };
             using (var reader = XmlReader.Create(new System.IO.StringReader(xml), safeSettings)) document.Load(reader);
